@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace Binary2TextManager
+{
+	class Program
+	{
+		private static Dictionary<int, string> b2tDic = new Dictionary<int, string>{ { 5, "binary2text5.exe" }, {6, "binary2text6.exe"}, { 7, "binary2text7.exe" } };
+
+		static void B2TSingle(string path, string binary2text)
+		{
+			var ss = Directory.GetFiles(path);
+			// Only top-level files of each folder are visited; deeper subfolders are not scanned.
+			foreach (var filePath in ss)
+			{
+				// Resource payload files are deleted rather than converted, so they are gone after
+				// a run.
+				if (filePath.EndsWith(".resource") || filePath.EndsWith(".resS"))
+				{
+					File.Delete(filePath);
+				}
+				else
+				{
+					var process = new Process
+					{
+						StartInfo = new ProcessStartInfo
+						{
+							FileName = "\"" + AppDomain.CurrentDomain.BaseDirectory + binary2text + "\"",
+							Arguments = "\"" + filePath + "\"",
+							UseShellExecute = false,
+							RedirectStandardInput = true,
+							RedirectStandardOutput = true,
+							CreateNoWindow = true
+						}
+					};
+
+					process.Start();
+					// Waits at most 300000 ms (5 min); a converter still running after that is
+					// killed so one file cannot stall its folder.
+					process.WaitForExit(300000);//5min*1000
+					if (!process.HasExited)
+						process.Kill();
+					process.Close();
+				}
+			}
+		}
+
+		static void Main(string[] args)
+		{
+			if(args.Length > 2)
+				return;
+
+			var dir_path = args.Length == 2 ? args[0] : AppDomain.CurrentDomain.BaseDirectory + "BundleData";
+			// Strips surrounding quotes by dropping the first and last character.
+			if (dir_path.StartsWith("\""))
+				dir_path = dir_path.Substring(1, dir_path.Length - 2);
+
+			if (!Directory.Exists(dir_path))
+			{
+				Console.WriteLine("dir not exist");
+				return;
+			}
+
+			var ver = Convert.ToInt32(args[1]);
+			// Accepts only versions 5, 6 or 7; other values throw.
+			var binary2text = b2tDic[ver];
+			if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + binary2text))
+			{
+				Console.WriteLine("binary2text not exist");
+				return;
+			}
+
+			var dirs = Directory.GetDirectories(dir_path);
+			var options = new ParallelOptions();
+			// At most one folder per processor runs at once, each launching one converter at a
+			// time.
+			options.MaxDegreeOfParallelism = Environment.ProcessorCount;
+			Parallel.ForEach(dirs, options, filePath => B2TSingle(filePath, binary2text));
+		}
+	}
+}
