@@ -28,7 +28,7 @@ namespace Binary2TextManager
 					{
 						StartInfo = new ProcessStartInfo
 						{
-							FileName = "\"" + AppDomain.CurrentDomain.BaseDirectory + binary2text + "\"",
+							FileName = AppDomain.CurrentDomain.BaseDirectory + binary2text,
 							Arguments = "\"" + filePath + "\"",
 							UseShellExecute = false,
 							RedirectStandardInput = true,

@@ -31,7 +31,7 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
     string[] GetPackageDataPaths()
     {
         // Every subfolder of ProfileData is treated as one recorded session. Refreash skips any
-        // folder that has no systeminfo file.
+        // folder that has no systemInfo file.
         string[] direcArray = Directory.GetDirectories(dataCenterPath + profileData + "/");
 
         return direcArray;
@@ -416,7 +416,7 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
         }
         foreach (string path in paths)
         {
-            if (!File.Exists(path + "/systeminfo")) continue;
+            if (!File.Exists(path + "/systemInfo")) continue;
             GameObject itemPrefab = GameObject.Instantiate(ItemPrefab);
             itemPrefab.SetActive(false);
             itemPrefab.transform.SetParent(ItemPanel.transform, false);
@@ -583,6 +583,8 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
     {
         if (action == null)
             return;
+
+        StartCoroutine(LoadAdsToTexture2D(action));
     }
 
     public void GetAdsGroupAsync(Action<List<Texture2D>, List<string>> action)

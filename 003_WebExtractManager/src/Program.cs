@@ -60,7 +60,7 @@ namespace WebExtractManager
             {
                 StartInfo =
                 {
-                    FileName = "\"" + AppDomain.CurrentDomain.BaseDirectory + WebExtract + "\"",
+                    FileName = AppDomain.CurrentDomain.BaseDirectory + WebExtract,
                     Arguments = "\"" + path + "\"",
                     UseShellExecute = false,
                     RedirectStandardInput = true,
