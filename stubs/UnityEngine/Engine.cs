@@ -188,11 +188,11 @@ namespace UnityEngine
 
         public WWW(string url)
         {
-            fetch = Task.Run(() =>
+            fetch = Task.Run(async () =>
             {
                 try
                 {
-                    data = Fetch(url);
+                    data = await Fetch(url);
                 }
                 catch (Exception e)
                 {
@@ -216,7 +216,7 @@ namespace UnityEngine
             }
         }
 
-        static byte[] Fetch(string url)
+        static async Task<byte[]> Fetch(string url)
         {
             if (url.StartsWith("file://"))
             {
@@ -227,7 +227,7 @@ namespace UnityEngine
             var site = Environment.GetEnvironmentVariable("DATA_WEBSITE");
             if (!string.IsNullOrEmpty(site)) uri = new Uri(site.TrimEnd('/') + uri.PathAndQuery);
             using (var http = new HttpClient())
-                return http.GetByteArrayAsync(uri).GetAwaiter().GetResult();
+                return await http.GetByteArrayAsync(uri);
         }
     }
 

@@ -201,11 +201,11 @@ namespace WELVANOLib.Editor.NetWork
 
         internal static void Async<T>(Func<T> request, Action<T> callback)
         {
-            ThreadPool.QueueUserWorkItem(_ =>
+            new Thread(() =>
             {
                 T result = request();
                 _callbacks.Enqueue(() => callback(result));
-            });
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>
