@@ -37,11 +37,11 @@ static class App
     public static string Profile => Storage + "/WELVANO-DataCenter/ProfileData/";
 
     /// <summary>A recorded session folder: systemInfo, a done file, a .gc and a .jpg file.</summary>
-    public static string Session(string name, string mode = "Mono", int frame = 1200, string engine = "UnityVersion:2021.3", string time = "20240101093000", string package = "PackageName:com.demo.game")
+    public static string Session(string name, string mode = "Mono", int frame = 1200, string engine = "UnityVersion:2021.3", string time = "20240101093000", string app = "Demo Game")
     {
         var dir = Profile + name;
         Directory.CreateDirectory(dir);
-        File.WriteAllText(dir + "/systemInfo", $"{package}\nAppName:Demo Game\nDeviceModel:Pixel 7\nStartTime:{time}\nTestMode:{mode}\n{engine}\nPlatform:Android\n");
+        File.WriteAllText(dir + "/systemInfo", $"PackageName:com.demo.game\nAppName:{app}\nDeviceModel:Pixel 7\nStartTime:{time}\nTestMode:{mode}\n{engine}\nPlatform:Android\n");
         File.WriteAllText(dir + "/done", $"Frame:{frame}\nDuration:135\n");
         File.WriteAllText(dir + "/a.gc", "gc");
         File.WriteAllText(dir + "/shot.jpg", "jpg");

@@ -40,7 +40,7 @@ public class AppTests
         App.Start();
         App.Session("good");
         App.Session("empty", "Lua", frame: 0, time: "20240202101010");
-        App.Session("no-package", package: "");
+        App.Session("no-version", engine: "");
         Directory.CreateDirectory(App.Profile + "no-info");
         App.Do("click Data/Refresh");
 

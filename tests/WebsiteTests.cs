@@ -43,6 +43,7 @@ public class WebsiteTests : IDisposable
     {
         Start();
         App.Session("s");
+        var team = App.Session("t", app: "Demo Game (team)");
         App.Do("click Data/Refresh");
         Login("alice", "wrong");
         Assert.Equal("Wrong user name or password", App.Help);
@@ -57,6 +58,9 @@ public class WebsiteTests : IDisposable
         Assert.False(App.Shown("Login/AuthImage"));
         ProjectsListed();
         Assert.Equal(new[] { "Demo Game", "Demo Game (team)" }, App.Get<Dropdown>(Row("Project")).options.Select(o => o.text));
+        var teamRow = Enumerable.Range(0, 2).Select(App.Row).Single(r => r.GetComponent<ItemAction>().dataPath == team);
+        Assert.Equal(1, teamRow.Find("Project").GetComponent<Dropdown>().value);
+        Assert.Equal(12, teamRow.GetComponent<ItemAction>().ProjectId);
 
         App.Do("toggle Login/Remember on");
         App.Do("click Login/UserPanel/Logout");
@@ -92,6 +96,15 @@ public class WebsiteTests : IDisposable
         Assert.NotEqual(first, _site.Captcha);
         Login("bob", "bob-pw", _site.Captcha);
         Assert.Equal("bob", WelvanoWebsiteClient.userProfile.Name);
+
+        // A site that no longer knows the session answers 20303, which signs the user out.
+        _site.Stop();
+        var restarted = new Website(App.Root + "stubs/Website/users.json", App.Root + "stubs/Website/ads", _uploads, 8091);
+        restarted.Start();
+        WelvanoWebsiteClient.MainUserIcon(UserManager.Instance.ShowLogAndHelp);
+        App.Until(() => !WelvanoWebsiteClient.IsLoggedIn);
+        Assert.Equal("move2login", App.Menu);
+        restarted.Stop();
     }
 
     [Fact]

@@ -66,7 +66,7 @@ namespace UnityEngine
             foreach (var pair in map.Where(p => p.Key is Component).ToList())
                 for (var t = pair.Key.GetType(); t != typeof(object); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if ((f.IsPublic || t.Assembly == typeof(Object).Assembly) && (f.Attributes & FieldAttributes.NotSerialized) == 0)
+                        if ((f.IsPublic || t.Assembly == typeof(Object).Assembly) && !f.IsDefined(typeof(NonSerializedAttribute), false))
                             f.SetValue(pair.Value, Remap(f.GetValue(pair.Key), map));
             clone.name = original.name + "(Clone)";
             if (clone.activeInHierarchy) clone.AwakeTree();
