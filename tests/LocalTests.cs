@@ -67,6 +67,7 @@ public class LocalTests : IDisposable
             Assert.Equal(new[] { "a.gc", "done", "shot.jpg", "systemInfo" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
         Assert.False(File.Exists(session + ".zip"));
         App.Until(() => Scene.Find("Data/Items").childCount == 0);
+        App.Do("wait 0.1");
         Assert.True(most >= 0.5f);
         Assert.Equal(0f, App.Get<Slider>("Data/Process/Progress").value);
 
