@@ -7,9 +7,7 @@ using Xunit;
 // 001 and 003: the built exes run under Mono, as the README starts them.
 public class ToolTests
 {
-    static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-
-    static string Exe(string part, string name) => Directory.GetFiles(Path.Combine(Root, part, "bin"), name, SearchOption.AllDirectories).First();
+    static string Exe(string part, string name) => Directory.GetFiles(Path.Combine(App.Root, part, "bin"), name, SearchOption.AllDirectories).First();
 
     static string Run(string exe, params string[] args)
     {
