@@ -111,11 +111,14 @@ public class WebsiteTests : IDisposable
     public void BalanceOfTheChosenProjectOrTheUser()
     {
         Start();
-        App.Session("s");
+        App.Session("s", app: "Other Game");
         Login("alice", "alice-pw");
         ProjectsListed();
         App.Do("toggle " + Row("Operation2/Online") + " on");
         App.Until(() => App.Help == "Balance for a new project: 0 min 0 s");
+        Assert.Equal(new[] { "New Project" }, DataManager.Instance.GetBalanceLackProj());
+        App.Do("click " + Row("Submit"));
+        Assert.Equal("User Balance Not Enough", App.Help);
         _site.SetBalance(2, 3725);
         App.Do("pick " + Row("Project") + " 1");
         App.Until(() => App.Help == "Project balance: 62 min 5 s");
@@ -132,12 +135,11 @@ public class WebsiteTests : IDisposable
         Login("alice", "alice-pw");
         ProjectsListed();
         App.Do("toggle " + Row("Operation2/Online") + " on");
-        App.Until(() => App.Help == "Balance for a new project: 0 min 0 s");
-        Assert.Equal(new[] { "New Project" }, DataManager.Instance.GetBalanceLackProj());
+        App.Until(() => App.Help == "Project balance: 0 min 0 s");
+        Assert.Equal(new[] { "Demo Game" }, DataManager.Instance.GetBalanceLackProj());
         App.Do("click " + Row("Submit"));
         Assert.Equal("User Balance Not Enough", App.Help);
         App.Do("pick " + Row("Project") + " 1");
-        App.Until(() => App.Help == "Project balance: 0 min 0 s");
         App.Do("click " + Row("Submit"));
         Assert.Equal("Project Balance Not Enough", App.Help);
 
@@ -158,13 +160,13 @@ public class WebsiteTests : IDisposable
         App.Do("click Data/Refresh");
         App.Do("wait 0.5");
         App.Do("toggle " + Row("Operation2/Online") + " on");
-        App.Until(() => DataManager.Instance.GetUserBalanceS() == 3600);
+        App.Until(() => DataManager.Instance.GetBalanceLackProj().Count == 0);
         App.Do("click " + Row("Submit"));
         Assert.Equal("Sending uses 2.2 min of the balance. Send now?", App.Get<Text>("NoticeCanvas(Clone)/Bkg/Frame/Tips").text);
         App.Do("click NoticeCanvas(Clone)/Bkg/Frame/Buttons/OK");
         App.Until(() => Scene.Find("Data/Items").childCount == 0);
         Assert.False(Directory.Exists(session));
-        using var zip = ZipFile.OpenRead(_uploads + "/s.zip");
+        using var zip = ZipFile.OpenRead(_uploads + "/11/s.zip");
         Assert.Equal(new[] { "a.gc", "done", "systemInfo" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
     }
 

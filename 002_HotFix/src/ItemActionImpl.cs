@@ -446,12 +446,12 @@ internal class ItemActionImpl : MonoBehaviour, ItemAction.IItemAction
 
         ProjectSelect.ClearOptions();
         ProjectSelect.AddOptions(SyncDataManager.ProjectDisplayList[_dataInfo.dataType].NameList[platform]);
-        // When no name matches, the dropdown shows the first entry, but ChangeProjectId(-1) stores
-        // the id for index -1 instead of the id of that entry, since setting value to 0 may not
-        // raise onValueChanged.
+        // After ClearOptions the value is already 0, so setting it to 0 raises no onValueChanged:
+        // a match at 0 stores its project's id by hand, and no match stores the id for index -1
+        // (a new project) while the dropdown shows the first entry.
         ProjectSelect.value = (index == -1 ? 0 : index);
 
-        if (index == -1)
+        if (index <= 0)
             ChangeProjectId(index);
     }
 
