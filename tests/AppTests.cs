@@ -29,8 +29,7 @@ public class AppTests
         Assert.Null(Scene.Find("TittlePanel/Version Text"));
 
         App.Start("--offline");
-        App.Do("wait 0.1");
-        Assert.Equal("move2button", App.Menu);
+        App.Until(() => App.Menu == "move2button");
         Assert.False(UserManager.Instance.Online);
     }
 
@@ -142,8 +141,7 @@ public class AppTests
     {
         App.Start();
         App.Do("click Login/Offline");
-        App.Do("wait 0.1");
-        Assert.Equal("move2button", App.Menu);
+        App.Until(() => App.Menu == "move2button");
         Assert.False(UserManager.Instance.Online);
         App.Do("click Login/UserPanel/Logout");
         Assert.Equal("move2login", App.Menu);

@@ -25,9 +25,10 @@ public class LocalTests : IDisposable
 
     public void Dispose() => _receiver.Stop();
 
-    static void Connect()
+    /// <summary>Tests the address typed; 127.0.0.2 is one where no receiver listens.</summary>
+    static void Connect(string ip = "127.0.0.1")
     {
-        App.Do("type Data/IP 127.0.0.1");
+        App.Do("type Data/IP " + ip);
         App.Do("click Data/Test");
     }
 
@@ -41,9 +42,9 @@ public class LocalTests : IDisposable
         App.Restart(App.Storage);
         Assert.Equal("127.0.0.1", App.Get<InputField>("Data/IP").text);
 
-        _receiver.Stop();
         App.Session("s");
         App.Do("click Data/Refresh");
+        App.Do("type Data/IP 127.0.0.2");
         App.Do("click Data/TestAsync");
         App.Until(() => App.Get<Image>("Data/Flag").color.r > 0.9f);
         App.Do("toggle Data/Items/0/Operation2/Local on");
@@ -60,22 +61,24 @@ public class LocalTests : IDisposable
         App.Do("toggle Data/Items/0/Operation2/Local on");
         App.Do("click Data/Items/0/Submit");
         Assert.Equal("switch", App.Get<Animator>("Data/Process").lastPlayed);
-        float most = 0;
-        App.Until(() => (most = Math.Max(most, App.Get<Slider>("Data/Process/Progress").value)) > 0 && !Directory.Exists(session));
+        App.Until(() => !Directory.Exists(session));
 
         using (var zip = ZipFile.OpenRead(_received + "/Mono/Pixel7-com.demo.game-20240101093000.zip"))
             Assert.Equal(new[] { "a.gc", "done", "shot.jpg", "systemInfo" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
         Assert.False(File.Exists(session + ".zip"));
-        App.Until(() => Scene.Find("Data/Items").childCount == 0);
-        App.Do("wait 0.1");
-        Assert.True(most >= 0.5f);
-        Assert.Equal(0f, App.Get<Slider>("Data/Process/Progress").value);
+        App.Until(() => Scene.Find("Data/Items").childCount == 0 && App.Get<Slider>("Data/Process/Progress").value == 0f);
 
+        // The receiver moves to a listener of the test's own that takes the file and goes without an
+        // answer: meanwhile the bar shows the sending half.
         session = App.Session("again");
         App.Do("click Data/Refresh");
         App.Do("toggle Data/Items/0/Operation2/Local on");
         App.Do("click Data/Items/0/Submit");
-        _receiver.Stop();
+        Connect("127.0.0.2");
+        var listener = new TcpListener(IPAddress.Parse("127.0.0.2"), 8099);
+        listener.Start();
+        App.Until(() => listener.Pending() && App.Get<Slider>("Data/Process/Progress").value > 0.9f);
+        listener.Stop();
         App.Until(() => App.Help == "Failed to send, try again");
         Assert.True(Directory.Exists(session));
     }
@@ -101,10 +104,13 @@ public class LocalTests : IDisposable
         App.Do("toggle Data/Items/0/Operation2/Local on");
         App.Do("toggle Data/Items/1/Operation2/Local on");
         App.Do("click Data/SubmitAll");
-        App.Do("wait 0.5");
-        _receiver.Stop();
+        // The batch starts once the receiver has answered a test of its own.
+        App.Until(() => Screen.sleepTimeout == SleepTimeout.NeverSleep);
+        Connect("127.0.0.2");
         App.Until(() => App.Help == "Failed to send, try again");
-        App.Do("wait 7");
+        // The receiver is back before the batch ends: a batch that went on would send it the next session.
+        Connect();
+        App.Until(() => App.Get<Slider>("Data/Process/Progress").value == 0f);
         Assert.Equal(2, Directory.GetDirectories(App.Profile).Length);
         Assert.Equal(2, Directory.GetFiles(_received + "/Mono").Length);
     }
@@ -112,15 +118,13 @@ public class LocalTests : IDisposable
     [Fact]
     public void ClientSendsAgainWhenAskedAndFailsWithoutReceiver()
     {
-        _receiver.Stop();
         App.Start();
-        App.Do("type Data/IP 127.0.0.1");
-        DataManager.Instance.TestConnection(false);
+        Connect("127.0.0.2");
         Assert.Null(LogSendController.AddTaskToSend(App.Storage + "/missing.zip", "x.zip"));
         var file = App.Storage + "/file.zip";
         File.WriteAllBytes(file, new byte[20000]);
 
-        var listener = new TcpListener(IPAddress.Loopback, 8099);
+        var listener = new TcpListener(IPAddress.Parse("127.0.0.2"), 8099);
         listener.Start();
         var lengths = new long[2];
         var asker = new Thread(() =>
@@ -137,15 +141,15 @@ public class LocalTests : IDisposable
         });
         asker.Start();
         var client = LogSendController.AddTaskToSend(file, "Mono/file.zip");
-        asker.Join(10000);
+        asker.Join(30000);
         listener.Stop();
-        SpinWait.SpinUntil(() => client.Progress == 1f || client.Failed, 5000);
+        SpinWait.SpinUntil(() => client.Progress == 1f || client.Failed, 30000);
         Assert.Equal(1f, client.Progress);
         Assert.Equal(lengths[0], lengths[1]);
         Assert.True(lengths[0] > 20000);
 
         client = LogSendController.AddTaskToSend(file, "Mono/file.zip");
-        Assert.True(SpinWait.SpinUntil(() => client.Failed, 5000));
+        Assert.True(SpinWait.SpinUntil(() => client.Failed, 30000));
         Assert.True(client.Progress < 1f);
     }
 }

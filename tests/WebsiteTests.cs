@@ -30,8 +30,8 @@ public class WebsiteTests : IDisposable
         App.Do("type Login/Password " + password);
         if (code != null) App.Do("type Login/AuthCode " + code);
         App.Do("click Login/LoginButton");
-        App.Until(() => App.Get<Button>("Login/LoginButton").interactable || WelvanoWebsiteClient.userProfile != null);
-        App.Do("wait 0.3");
+        // A refused sign-in frees the button; a signed-in user's icon comes by a request of its own.
+        App.Until(() => App.Get<Button>("Login/LoginButton").interactable || App.Get<RawImage>("Login/UserPanel/Icon").texture != null);
     }
 
     static string Row(string child) => "Data/Items/0/" + child;
@@ -47,7 +47,7 @@ public class WebsiteTests : IDisposable
         App.Do("click Data/Refresh");
         Login("alice", "wrong");
         Assert.Equal("Wrong user name or password", App.Help);
-        Assert.True(App.Shown("Login/AuthImage") && App.Shown("Login/AuthCode"));
+        App.Until(() => App.Shown("Login/AuthImage") && App.Shown("Login/AuthCode"));
 
         Login("alice", "alice-pw", _site.Captcha);
         Assert.True(WelvanoWebsiteClient.IsLoggedIn);
@@ -89,11 +89,11 @@ public class WebsiteTests : IDisposable
         Assert.False(App.Shown("Login/AuthImage"));
         Login("bob", "bob-pw");
         Assert.Equal("Please enter the verification code", App.Help);
-        Assert.True(App.Shown("Login/AuthImage"));
-        var first = _site.Captcha;
+        App.Until(() => App.Shown("Login/AuthImage"));
+        var first = App.Get<RawImage>("Login/AuthImage").texture;
         Login("bob", "bob-pw", "0000");
         Assert.Equal("Wrong verification code", App.Help);
-        Assert.NotEqual(first, _site.Captcha);
+        App.Until(() => App.Get<RawImage>("Login/AuthImage").texture != first);
         Login("bob", "bob-pw", _site.Captcha);
         Assert.Equal("bob", WelvanoWebsiteClient.userProfile.Name);
 
@@ -139,26 +139,28 @@ public class WebsiteTests : IDisposable
         Assert.Equal(new[] { "Demo Game" }, DataManager.Instance.GetBalanceLackProj());
         App.Do("click " + Row("Submit"));
         Assert.Equal("User Balance Not Enough", App.Help);
+        _site.SetBalance(2, 60);
         App.Do("pick " + Row("Project") + " 1");
+        App.Until(() => App.Help == "Project balance: 1 min 0 s");
         App.Do("click " + Row("Submit"));
         Assert.Equal("Project Balance Not Enough", App.Help);
 
         // An Unreal session is sent at once, and the site refuses it.
         File.AppendAllText(session + "/systemInfo", "UnrealVersion:5.3\n");
         App.Do("click Data/Refresh");
-        App.Do("wait 0.5");
+        var row = App.Row(0);
         App.Do("toggle " + Row("Operation2/Online") + " on");
         App.Do("click " + Row("Submit"));
         App.Until(() => App.Help == "Failed to send: BalanceNoEnough");
         Assert.Equal("User Balance Not Enough", App.Scene.LogPanel);
         Assert.True(Directory.Exists(session));
-        App.Do("wait 2.5");
+        // The send is over once the list is built again.
+        App.Until(() => row == null);
 
         File.AppendAllText(session + "/systemInfo", "UnityVersion:2021.3\n");
         _site.SetBalance(1, 3600);
         UserManager.Instance.UploadScreen = false;
         App.Do("click Data/Refresh");
-        App.Do("wait 0.5");
         App.Do("toggle " + Row("Operation2/Online") + " on");
         App.Until(() => DataManager.Instance.GetBalanceLackProj().Count == 0);
         App.Do("click " + Row("Submit"));
