@@ -30,6 +30,7 @@ static class App
             MonoBehaviour.RunFrame();
         }
         WelvanoWebsiteClient.Logout();
+        _shown = "";
         Storage = storage;
         return Scene = new Scene(flags.Concat(new[] { "--storage", storage }).ToArray());
     }
@@ -48,7 +49,26 @@ static class App
         return dir;
     }
 
-    public static string Do(string command) => Scene.Do(command);
+    static string _shown = "";
+
+    public static string Do(string command)
+    {
+        var output = Scene.Do(command);
+        _shown += output;
+        return output;
+    }
+
+    /// <summary>
+    /// Runs frames until the app has shown that message since the last one waited for. A reply
+    /// that lands later, such as a second balance, may already have replaced it on the screen.
+    /// </summary>
+    public static void Says(string message)
+    {
+        var line = "[Website] ShowHelpLog : " + message + "\n";
+        Until(() => _shown.Contains(line));
+        _shown = _shown.Substring(_shown.IndexOf(line) + line.Length);
+    }
+
     public static T Get<T>(string path) => Scene.Find(path).GetComponent<T>();
     public static Transform Row(int i) => Scene.Find("Data/Items").GetChild(i);
     public static string Help => Get<Text>("Login/Warn/Panel/HelpText").text;

@@ -115,16 +115,16 @@ public class WebsiteTests : IDisposable
         Login("alice", "alice-pw");
         ProjectsListed();
         App.Do("toggle " + Row("Operation2/Online") + " on");
-        App.Until(() => App.Help == "Balance for a new project: 0 min 0 s");
+        App.Says("Balance for a new project: 0 min 0 s");
         Assert.Equal(new[] { "New Project" }, DataManager.Instance.GetBalanceLackProj());
         App.Do("click " + Row("Submit"));
-        Assert.Equal("User Balance Not Enough", App.Help);
+        App.Says("User Balance Not Enough");
         _site.SetBalance(2, 3725);
         App.Do("pick " + Row("Project") + " 1");
-        App.Until(() => App.Help == "Project balance: 62 min 5 s");
+        App.Says("Project balance: 62 min 5 s");
         _site.Stop();
         App.Do("pick " + Row("Project") + " 0");
-        App.Until(() => App.Help == "Cannot Get Balance");
+        App.Says("Cannot Get Balance");
     }
 
     [Fact]
@@ -135,15 +135,15 @@ public class WebsiteTests : IDisposable
         Login("alice", "alice-pw");
         ProjectsListed();
         App.Do("toggle " + Row("Operation2/Online") + " on");
-        App.Until(() => App.Help == "Project balance: 0 min 0 s");
+        App.Says("Project balance: 0 min 0 s");
         Assert.Equal(new[] { "Demo Game" }, DataManager.Instance.GetBalanceLackProj());
         App.Do("click " + Row("Submit"));
-        Assert.Equal("User Balance Not Enough", App.Help);
+        App.Says("User Balance Not Enough");
         _site.SetBalance(2, 60);
         App.Do("pick " + Row("Project") + " 1");
-        App.Until(() => App.Help == "Project balance: 1 min 0 s");
+        App.Says("Project balance: 1 min 0 s");
         App.Do("click " + Row("Submit"));
-        Assert.Equal("Project Balance Not Enough", App.Help);
+        App.Says("Project Balance Not Enough");
 
         // An Unreal session is sent at once, and the site refuses it.
         File.AppendAllText(session + "/systemInfo", "UnrealVersion:5.3\n");
@@ -151,7 +151,7 @@ public class WebsiteTests : IDisposable
         var row = App.Row(0);
         App.Do("toggle " + Row("Operation2/Online") + " on");
         App.Do("click " + Row("Submit"));
-        App.Until(() => App.Help == "Failed to send: BalanceNoEnough");
+        App.Says("Failed to send: BalanceNoEnough");
         Assert.Equal("User Balance Not Enough", App.Scene.LogPanel);
         Assert.True(Directory.Exists(session));
         // The send is over once the list is built again.

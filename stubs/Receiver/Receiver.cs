@@ -46,7 +46,8 @@ public class Receiver
             {
                 client = _listener.AcceptTcpClient();
             }
-            catch (SocketException)
+            // Stop ends the wait for a client (SocketException), or comes before it (InvalidOperationException).
+            catch (Exception e) when (e is SocketException || e is InvalidOperationException)
             {
                 return;
             }
