@@ -48,6 +48,19 @@ public class ToolTests
         Assert.Equal(new[] { "a/level0", "a/level0.txt", "b/shared", "b/shared.txt", "a/deep/skipped" }.OrderBy(f => f),
             Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dir, f)).OrderBy(f => f));
         Assert.Contains("6A 75 6E 6B", File.ReadAllText(Path.Combine(dir, "a/level0.txt")));
+
+        // Without a folder, BundleData beside the exe: one argument is the version, none means 7.
+        var exe = Exe("001_Binary2TextManager", "Binary2TextManager.exe");
+        var level = Path.Combine(Path.GetDirectoryName(exe), "BundleData/c/level1");
+        Directory.CreateDirectory(Path.GetDirectoryName(level));
+        foreach (var args in new[] { new[] { "5" }, new string[0] })
+        {
+            File.WriteAllText(level, "junk");
+            Assert.Equal("", Run(exe, args));
+            Assert.True(File.Exists(level + ".txt"));
+            File.Delete(level + ".txt");
+        }
+        Directory.Delete(Path.Combine(Path.GetDirectoryName(exe), "BundleData"), true);
     }
 
     [Fact]

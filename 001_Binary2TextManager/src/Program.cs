@@ -38,6 +38,9 @@ namespace Binary2TextManager
 					};
 
 					process.Start();
+					// Nothing uses the converter's output; it is read off as it comes so a full
+					// pipe cannot block the converter.
+					process.BeginOutputReadLine();
 					// Waits at most 300000 ms (5 min); a converter still running after that is
 					// killed so one file cannot stall its folder.
 					process.WaitForExit(300000);//5min*1000
@@ -64,7 +67,9 @@ namespace Binary2TextManager
 				return;
 			}
 
-			var ver = Convert.ToInt32(args[1]);
+			// Without a folder argument the version is the only one, and with no arguments the
+			// newest converter, 7, is used.
+			var ver = args.Length > 0 ? Convert.ToInt32(args[args.Length - 1]) : 7;
 			// Accepts only versions 5, 6 or 7; other values throw.
 			var binary2text = b2tDic[ver];
 			if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + binary2text))
