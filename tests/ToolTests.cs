@@ -83,9 +83,17 @@ public class ToolTests
 
         Assert.Equal(new[] { "bad.bundle", "good.unity3d", "good.unity3d_data" }, Directory.GetFileSystemEntries(Path.Combine(dir, "bundles")).Select(Path.GetFileName).OrderBy(f => f));
         Assert.Equal("\0data", File.ReadAllText(Path.Combine(dir, "bundles/good.unity3d_data/good")));
-        var log = File.ReadAllText(Directory.GetFiles(Path.Combine(Path.GetDirectoryName(exe), "Logs/WebExtractLogs")).Single());
+        string Log(string exe) => File.ReadAllText(Directory.GetFiles(Path.Combine(Path.GetDirectoryName(exe), "Logs/WebExtractLogs")).Single());
         foreach (var line in new[] { "Start WebExtract.", "Original File : Assets/Art/hero.prefab", "can't read or not a unity web file", "WebExtract Succeeded 1", "WebExtract Failed 1" })
-            Assert.Contains(line, log);
+            Assert.Contains(line, Log(exe));
+
+        // A tool that writes more than the pipe holds before it exits is read while it runs.
+        var loud = Alone(exe);
+        var tool = Path.Combine(Path.GetDirectoryName(loud), "WebExtract.exe");
+        File.WriteAllText(tool, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Run(loud, Folder("x"), Path.Combine(dir, "map.csv"));
+        Assert.Contains("WebExtract Succeeded 1", Log(loud));
     }
 
     [Fact]

@@ -69,17 +69,17 @@ namespace WebExtractManager
                 }
             };
             process.Start();
-            // Waits at most 60 s; on timeout the output is not read and the process is killed
-            // below.
+            // The output is read while the tool runs, so a tool that fills the redirected pipe is
+            // not blocked. Waits at most 60 s; on timeout the output is not used and the process
+            // is killed below.
+            var outputTask = process.StandardOutput.ReadToEndAsync();
             bool exited = process.WaitForExit(60000);
 
             string output = "Not return!";
 
             if (exited)
             {
-                // Output is read only after exit, so a tool that fills the redirected pipe before
-                // exiting can block until the timeout.
-                output = process.StandardOutput.ReadToEnd();
+                output = outputTask.Result;
 
                 // A run counts as failed only when its output holds one of these two messages; any
                 // other output, even an empty one, counts as success.
