@@ -111,19 +111,28 @@ public class WebsiteTests : IDisposable
     public void BalanceOfTheChosenProjectOrTheUser()
     {
         Start();
-        App.Session("s", app: "Other Game");
+        var session = App.Session("s", app: "Other Game");
         Login("alice", "alice-pw");
         ProjectsListed();
+        // A row whose app matches no project name stores the project it shows, the first.
+        Assert.Equal(11, App.Row(0).GetComponent<ItemAction>().ProjectId);
+        App.Do("toggle " + Row("Operation2/Online") + " on");
+        App.Says("Project balance: 0 min 0 s");
+        _site.SetBalance(2, 3725);
+        App.Do("pick " + Row("Project") + " 1");
+        App.Says("Project balance: 62 min 5 s");
+
+        // No Assets project at all: the row's upload makes a new project, on the user's balance.
+        File.WriteAllText(session + "/systemInfo", File.ReadAllText(session + "/systemInfo").Replace("Mono", "Assets"));
+        App.Do("click Data/Refresh");
         App.Do("toggle " + Row("Operation2/Online") + " on");
         App.Says("Balance for a new project: 0 min 0 s");
         Assert.Equal(new[] { "New Project" }, DataManager.Instance.GetBalanceLackProj());
         App.Do("click " + Row("Submit"));
         App.Says("User Balance Not Enough");
-        _site.SetBalance(2, 3725);
-        App.Do("pick " + Row("Project") + " 1");
-        App.Says("Project balance: 62 min 5 s");
         _site.Stop();
-        App.Do("pick " + Row("Project") + " 0");
+        App.Do("toggle " + Row("Operation2/Online") + " off");
+        App.Do("toggle " + Row("Operation2/Online") + " on");
         App.Says("Cannot Get Balance");
     }
 

@@ -65,13 +65,13 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
             try
             {
                 AndroidJavaClass androidClass = new AndroidJavaClass("android.os.Environment");
-                AndroidJavaObject exDirectory = androidClass.CallStatic<AndroidJavaObject>("getExternalStorageDirectory", 0);
+                AndroidJavaObject exDirectory = androidClass.CallStatic<AndroidJavaObject>("getExternalStorageDirectory");
 
                 dataCenterPath = exDirectory.Call<string>("getCanonicalPath");
             }
             catch (Exception e)
             {
-                // If the lookup fails, the path becomes a relative "/WELVANO-DataCenter".
+                // If the lookup fails, the path becomes "/WELVANO-DataCenter".
                 dataCenterPath = "";
                 Debug.LogError("Get DataCenterPath failed ! : " + e.Message + "; " + e.StackTrace + ";" + e.ToString());
             }
@@ -88,9 +88,8 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
         dataCenterPath = dataCenterPath + "/WELVANO-DataCenter";
         Debug.Log(dataCenterPath);
 
-        // The subfolders are created only together with a new root. If the root exists but a
-        // subfolder is missing, CheckDataCenterPath returns false.
-        if (!Directory.Exists(dataCenterPath))
+        // A missing root or subfolder is created; CreateDirectory leaves existing ones as they are.
+        if (!CheckDataCenterPath())
         {
             Directory.CreateDirectory(dataCenterPath);
             Directory.CreateDirectory(dataCenterPath + profileData);
@@ -198,11 +197,12 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
         float startTime = Time.realtimeSinceStartup;
 
         uploading.ZipHelper = new ZipFileHelper(item.dataPath);
-        // Returning here leaves Success untouched. The batch counts this item as done and carries
-        // on.
+        // Returning here fails the item, and the batch stops.
         if(!uploading.ZipHelper.Do())
         {
             Debug.LogError("ZipFileHelper.Do failed");
+            uploading.Success = false;
+            UserManager.Instance.ShowHelpLog(Localization.Instance.Get("Failed to send, try again"), UserManager.MessageType.Error);
             yield break;
         }            
 
@@ -236,11 +236,12 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
         {
             uploading.LocalClient = LogSendController.AddTaskToSend(zipPath, testMode + "/" + device + "-" + pkgName + "-" + testTime + ".zip");
 
-            // Leaving here skips the cleanup and result message below. Success stays true, so
-            // SendMultipleFile goes on to the next item.
+            // Leaving here skips the cleanup below; the item fails and the batch stops.
             if(uploading.LocalClient == null)
             {
                 Debug.LogError("LogSendController.AddTaskToSend failed");
+                uploading.Success = false;
+                UserManager.Instance.ShowHelpLog(Localization.Instance.Get("Failed to send, try again"), UserManager.MessageType.Error);
                 yield break;
             }
             
@@ -268,8 +269,8 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
         }
 
         startTime = Time.realtimeSinceStartup;
-        //welvano online
-        if (item.SendToWelvanoOnline)
+        //welvano online, only when the local send did not fail
+        if (item.SendToWelvanoOnline && uploading.Success)
         {
             Debug.Log("Sending to online...");
             // Rezip applies only when UploadScreen has a value and that value is false. A null
@@ -319,17 +320,17 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
         else
         {
             Debug.LogError("Failed to send, please check network.");
-            if (item.SendToWelvanoOnline)
+            if (item.SendToWelvanoOnline && !(item.SendToLocalServer && uploading.LocalClient.Failed))
             {
                 SyncDataManager.FinishType error = SyncDataManager.FinishType.Unset;
                 // The failure reason is shown only when SyncDataManager reports the data as
                 // synced. Otherwise nothing is shown for an online failure.
                 bool synced = SyncDataManager.CheckSynced(item.dataPath,out error);
                 if (synced)
-                    UserManager.Instance.ShowHelpLog(Localization.Instance.Get("Failed to send:") + error, UserManager.MessageType.Success);
+                    UserManager.Instance.ShowHelpLog(Localization.Instance.Get("Failed to send:") + error, UserManager.MessageType.Error);
             }
             else
-                UserManager.Instance.ShowHelpLog(Localization.Instance.Get("Failed to send, try again"), UserManager.MessageType.Success);
+                UserManager.Instance.ShowHelpLog(Localization.Instance.Get("Failed to send, try again"), UserManager.MessageType.Error);
         } 
         yield return new WaitForSeconds(2f);
     }
@@ -887,14 +888,14 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
     {
         WELVANOConfig.IP = ipText.text;
 
-        _testClient = new Client("", "");
+        Client testClient = _testClient = new Client("", "");
 
         _testThread = new Thread(() =>
         {
             bool res = false;
             try
             {
-                res = _testClient.TestSending();
+                res = testClient.TestSending();
             }            
             catch (Exception)
             {

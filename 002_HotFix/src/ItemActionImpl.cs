@@ -185,13 +185,12 @@ internal class ItemActionImpl : MonoBehaviour, ItemAction.IItemAction
             string line = sr.ReadLine();
             if (line == null) break;
 
-            if (line.Equals("\n") || line.Equals(""))
+            if (line.Equals("\n") || line.Equals("") || !line.Contains(":"))
             {
                 continue; 
             }
             // Splits on every colon, so a value that holds a colon keeps only its text before the
-            // second colon. A line without a colon gives a one-element array, and reading index 1
-            // throws.
+            // second colon. Lines without a colon are skipped above.
             String[] strArray = Regex.Split(line, ":", RegexOptions.IgnoreCase);
             if (strArray[0].Equals("PackageName"))
             {
@@ -447,12 +446,12 @@ internal class ItemActionImpl : MonoBehaviour, ItemAction.IItemAction
         ProjectSelect.ClearOptions();
         ProjectSelect.AddOptions(SyncDataManager.ProjectDisplayList[_dataInfo.dataType].NameList[platform]);
         // After ClearOptions the value is already 0, so setting it to 0 raises no onValueChanged:
-        // a match at 0 stores its project's id by hand, and no match stores the id for index -1
-        // (a new project) while the dropdown shows the first entry.
+        // a match at 0, or no match, stores the id of the entry shown by hand (a new project, -1,
+        // when the list is empty).
         ProjectSelect.value = (index == -1 ? 0 : index);
 
         if (index <= 0)
-            ChangeProjectId(index);
+            ChangeProjectId(ProjectSelect.value);
     }
 
     #endregion

@@ -233,7 +233,8 @@ namespace UnityEngine
 
     /// <summary>
     /// Device stand-in for the Java bridge: only getExternalStorageDirectory().getCanonicalPath(),
-    /// which gives the storage folder named by the environment variable EXTERNAL_STORAGE.
+    /// which gives the storage folder named by the environment variable EXTERNAL_STORAGE. As on a
+    /// device, a call with arguments the Java method does not take finds no method.
     /// </summary>
     public class AndroidJavaObject
     {
@@ -245,7 +246,7 @@ namespace UnityEngine
         }
 
         public T Call<T>(string methodName, params object[] args) =>
-            methodName == "getCanonicalPath" ? (T)(object)Path.GetFullPath(file) : throw new MissingMethodException(methodName);
+            methodName == "getCanonicalPath" && args.Length == 0 ? (T)(object)Path.GetFullPath(file) : throw new MissingMethodException(methodName);
     }
 
     public class AndroidJavaClass : AndroidJavaObject
@@ -255,6 +256,6 @@ namespace UnityEngine
         }
 
         public T CallStatic<T>(string methodName, params object[] args) =>
-            methodName == "getExternalStorageDirectory" ? (T)(object)new AndroidJavaObject(Environment.GetEnvironmentVariable("EXTERNAL_STORAGE")) : throw new MissingMethodException(methodName);
+            methodName == "getExternalStorageDirectory" && args.Length == 0 ? (T)(object)new AndroidJavaObject(Environment.GetEnvironmentVariable("EXTERNAL_STORAGE")) : throw new MissingMethodException(methodName);
     }
 }

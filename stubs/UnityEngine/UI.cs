@@ -139,7 +139,12 @@ namespace UnityEngine.UI
             }
         }
 
-        public void ClearOptions() => options.Clear();
+        /// <summary>Empties the list and sets the value to 0 without raising onValueChanged.</summary>
+        public void ClearOptions()
+        {
+            options.Clear();
+            _value = 0;
+        }
 
         public void AddOptions(List<string> names) => options.AddRange(names.Select(n => new OptionData { text = n }));
 
