@@ -669,6 +669,9 @@ public class UserManagerImpl : MonoBehaviour, UserManager.IUserManager
 
     public void Reset()
     {
+        // The editor sends this name when the component is added or reset: open nothing then.
+        if (!Application.isPlaying)
+            return;
         Application.OpenURL(GetUrl(UrlType.ResetPwd));
     }
 

@@ -105,6 +105,10 @@ public class UserManager : MonoBehaviour
     public void Logout() => _impl.Logout();
     public void Login() => _impl.Login();
     public void Signup() => _impl.Signup();
-    public void Reset() => _impl.Reset();
+    public void Reset()
+    {
+        if (Application.isPlaying)
+            _impl.Reset();
+    }
     public string GetUrl(UserManagerImpl.UrlType c) => _impl.GetUrl(c);
 }

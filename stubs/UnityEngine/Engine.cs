@@ -30,6 +30,7 @@ namespace UnityEngine
     {
         public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
         public static bool isMobilePlatform;
+        public static bool isPlaying = true;
         public static NetworkReachability internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
         public static string persistentDataPath = Path.GetFullPath("AppData");
 
