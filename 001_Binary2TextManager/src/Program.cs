@@ -12,9 +12,8 @@ namespace Binary2TextManager
 
 		static void B2TSingle(string path, string binary2text)
 		{
-			var ss = Directory.GetFiles(path);
 			// Only top-level files of each folder are visited; deeper subfolders are not scanned.
-			foreach (var filePath in ss)
+			foreach (var filePath in Directory.GetFiles(path))
 			{
 				// Resource payload files are deleted rather than converted, so they are gone after
 				// a run.
@@ -83,7 +82,7 @@ namespace Binary2TextManager
 			// At most one folder per processor runs at once, each launching one converter at a
 			// time.
 			options.MaxDegreeOfParallelism = Environment.ProcessorCount;
-			Parallel.ForEach(dirs, options, filePath => B2TSingle(filePath, binary2text));
+			Parallel.ForEach(dirs, options, dirPath => B2TSingle(dirPath, binary2text));
 		}
 	}
 }
