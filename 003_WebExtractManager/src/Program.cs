@@ -42,7 +42,7 @@ namespace WebExtractManager
             _buffer.Enqueue(entry);
         }
 
-        static void ExtractSingle(string path, ParallelLoopState loopState, ConcurrentBag<int> failedTotal, ConcurrentBag<int> succeedTotal, System.Collections.Generic.Dictionary<string, string> htn, int maxAllowedFailedCount)
+        static void ExtractSingle(string path, ParallelLoopState loopState, ConcurrentBag<int> failedTotal, ConcurrentBag<int> succeedTotal, System.Collections.Generic.Dictionary<string, string> hashToName, int maxAllowedFailedCount)
         {
             var bundleName = Path.GetFileName(path);
             if (bundleName == null)
@@ -99,13 +99,13 @@ namespace WebExtractManager
                 failedTotal.Add(1);
             }
 
-            string on = "";
+            string originalName = "";
             // Bundles with no CSV row log an empty original name.
-            if (htn.ContainsKey(bundleName))
+            if (hashToName.ContainsKey(bundleName))
             {
-                on = htn[bundleName];
+                originalName = hashToName[bundleName];
             }
-            LocalLog(string.Format("Original File : {0}", on));
+            LocalLog(string.Format("Original File : {0}", originalName));
             LocalLog("WebExtract return : \r\n" + output);
 
 
@@ -172,11 +172,11 @@ namespace WebExtractManager
             var hashToName = new System.Collections.Generic.Dictionary<string, string>();
 
             var dataTable = new DataTable();
-            string brpath = args.Length == 2 ? args[1] : null;
+            string csvPath = args.Length == 2 ? args[1] : null;
             try
             {
-                if (brpath != null)
-                using (StreamReader reader = new StreamReader(brpath))
+                if (csvPath != null)
+                using (StreamReader reader = new StreamReader(csvPath))
                 {
                     // 读取CSV文件的标题行
                     string[] headerValues = reader.ReadLine().Split(',');
@@ -203,11 +203,11 @@ namespace WebExtractManager
                     {
                         // Needs "index", "brpath" and "bname" header columns; a duplicate index
                         // throws from Add and ends loading the same way.
-                        var f1 = row["index"].ToString();
-                        var f2 = row["brpath"].ToString();
-                        var f3 = row["bname"].ToString();
-                        var path = Path.Combine(f2, f3);
-                        hashToName.Add(f1, path);
+                        var hash = row["index"].ToString();
+                        var folder = row["brpath"].ToString();
+                        var name = row["bname"].ToString();
+                        var path = Path.Combine(folder, name);
+                        hashToName.Add(hash, path);
                     }
                 }
             }
@@ -222,8 +222,8 @@ namespace WebExtractManager
                 Directory.CreateDirectory(logDirPath);
             }
 
-            var path2 = Path.Combine(logDirPath, DateTime.Now.ToString("yy-MM-dd-HH-mm-ss-") + "log.txt");
-            _sw = new StreamWriter(path2) { AutoFlush = false };
+            var logPath = Path.Combine(logDirPath, DateTime.Now.ToString("yy-MM-dd-HH-mm-ss-") + "log.txt");
+            _sw = new StreamWriter(logPath) { AutoFlush = false };
             LocalLog("Start WebExtract.");
 
             var assetPaths = Directory.GetFiles(dataPath);
