@@ -32,9 +32,7 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
     {
         // Every subfolder of ProfileData is treated as one recorded session. Refreash skips any
         // folder that has no systemInfo file.
-        string[] direcArray = Directory.GetDirectories(dataCenterPath + profileData + "/");
-
-        return direcArray;
+        return Directory.GetDirectories(dataCenterPath + profileData + "/");
     }
 
     bool CheckDataCenterPath()
@@ -418,13 +416,13 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
         foreach (string path in paths)
         {
             if (!File.Exists(path + "/systemInfo")) continue;
-            GameObject itemPrefab = GameObject.Instantiate(ItemPrefab);
-            itemPrefab.SetActive(false);
-            itemPrefab.transform.SetParent(ItemPanel.transform, false);
-            itemPrefab.GetComponent<ItemAction>().Setup(path);
+            GameObject item = GameObject.Instantiate(ItemPrefab);
+            item.SetActive(false);
+            item.transform.SetParent(ItemPanel.transform, false);
+            item.GetComponent<ItemAction>().Setup(path);
             if (UserManagerImpl.Unreal && UserManagerImpl.Version == 1)
             {
-                itemPrefab.transform.FindChild("Operation2").GetChild(0).gameObject.SetActive(false);
+                item.transform.FindChild("Operation2").GetChild(0).gameObject.SetActive(false);
             }
         }
         SyncDataManager.UpdateGotProject();
@@ -617,8 +615,7 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
             JSONValue jo = JSONParser.SimpleParse(www.text);
             if (!jo.IsNull() && jo.ContainsKey("data"))
             {
-                JSONValue jsondata = jo["data"];
-                List<JSONValue> datas = jsondata.AsList();
+                List<JSONValue> datas = jo["data"].AsList();
                 for (int i = 0; i < datas.Count; i++)
                 {
                     configUrls.Add(datas[i]["url"].AsString());
@@ -815,9 +812,9 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
     /// On success the address is saved only when it differs from the stored one, which avoids
     /// rewriting the file on every test.
     /// </summary>
-    void OnSocketTest(bool sec)
+    void OnSocketTest(bool success)
     {
-        if (sec)
+        if (success)
         {
             if (savedIP != WELVANOConfig.IP)
             {
@@ -851,13 +848,13 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
 
         _testClient = new Client("", "");
 
-        bool sec = false;
+        bool success = false;
 
         try
         {
             if (_testClient.TestSending())
             {
-                sec = true;
+                success = true;
             }            
         }
         catch (Exception)
@@ -865,9 +862,9 @@ class DataManagerImpl : MonoBehaviour, DataManager.IDataManager
 
         }
 
-        OnSocketTest(sec);
+        OnSocketTest(success);
 
-        return sec;
+        return success;
     }
 
     public void DoSocketTest()

@@ -615,7 +615,7 @@ internal class ItemActionImpl : MonoBehaviour, ItemAction.IItemAction
             if (NoticePanel.Instance != null)
             {
                 NoticePanel.Instance.Show(
-                    String.Format(Localization.Instance.Get("Balance Reduce Tip"), (float)duration / 60), 
+                    String.Format(Localization.Instance.Get("Balance Reduce Tip"), duration / 60), 
                     Localization.Instance.Get("OK"), 
                     Localization.Instance.Get("Cancel"), 
                     OnSubmitOK, OnSubmitCancel);
