@@ -151,16 +151,16 @@ public class UserManagerImpl : MonoBehaviour, UserManager.IUserManager
     /// Error 20303 forces a full logout before the message is shown. Any other code only shows the
     /// message.
     /// </summary>
-    public void ShowLogAndHelp(int errorCode, string errorMessage2)
+    public void ShowLogAndHelp(int errorCode, string errorMessage)
     {
         if (errorCode == 20303) {
             Logout();
         }
-        if (!string.IsNullOrEmpty(errorMessage2))
+        if (!string.IsNullOrEmpty(errorMessage))
         {
-            WelvanoWebsiteClient.Log(errorMessage2);
+            WelvanoWebsiteClient.Log(errorMessage);
         }
-        ShowHelpLog(errorMessage2, UserManager.MessageType.Warning);
+        ShowHelpLog(errorMessage, UserManager.MessageType.Warning);
     }
 
     //得到版本信息 1 infinity 2 got 服務器驗證開關 和 地區
@@ -675,7 +675,7 @@ public class UserManagerImpl : MonoBehaviour, UserManager.IUserManager
         Application.OpenURL(GetUrl(UrlType.ResetPwd));
     }
 
-    static Dictionary<UrlType, Dictionary<eWebSite, string>> dic = new Dictionary<UrlType, Dictionary<eWebSite, string>>()
+    static Dictionary<UrlType, Dictionary<eWebSite, string>> urls = new Dictionary<UrlType, Dictionary<eWebSite, string>>()
     {
         {
             UrlType.Signup, new Dictionary<eWebSite, string>()
@@ -718,14 +718,14 @@ public class UserManagerImpl : MonoBehaviour, UserManager.IUserManager
     /// Unknown types and sites return an empty string. An entry stored as empty also comes back
     /// empty, and OpenURL is then called with it.
     /// </summary>
-    public string GetUrl(UrlType c)
+    public string GetUrl(UrlType type)
     {
         var r = "";
-        Dictionary<eWebSite, string> d;
-        if (!dic.TryGetValue(c, out d))
+        Dictionary<eWebSite, string> siteUrls;
+        if (!urls.TryGetValue(type, out siteUrls))
             return r;
 
-        d.TryGetValue(Localization.Instance.WebSite, out r);
+        siteUrls.TryGetValue(Localization.Instance.WebSite, out r);
         return r;
     }
 }

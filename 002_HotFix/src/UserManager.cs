@@ -30,7 +30,7 @@ public class UserManager : MonoBehaviour
         void RegisterLogPanelCallback(Action<string> callback);
         void ShowLogPanel(string content);
         void ShowHelpLog(string log, MessageType type = MessageType.Info);
-        void ShowLogAndHelp(int errorCode, string errorMessage2);
+        void ShowLogAndHelp(int errorCode, string errorMessage);
         void DelayOfflineUse();
         void OnWebSiteChanged();
         void OnLocaleChanged();
@@ -40,7 +40,7 @@ public class UserManager : MonoBehaviour
         void Login();
         void Signup();
         void Reset();
-        string GetUrl(UserManagerImpl.UrlType c);
+        string GetUrl(UserManagerImpl.UrlType type);
     }
 
     public static UserManager Instance;
@@ -96,7 +96,7 @@ public class UserManager : MonoBehaviour
     public void RegisterLogPanelCallback(Action<string> callback) => _impl.RegisterLogPanelCallback(callback);
     public void ShowLogPanel(string content) => _impl.ShowLogPanel(content);
     public void ShowHelpLog(string log, MessageType type = MessageType.Info) => _impl.ShowHelpLog(log, type);
-    public void ShowLogAndHelp(int errorCode, string errorMessage2) => _impl.ShowLogAndHelp(errorCode, errorMessage2);
+    public void ShowLogAndHelp(int errorCode, string errorMessage) => _impl.ShowLogAndHelp(errorCode, errorMessage);
     public void DelayOfflineUse() => _impl.DelayOfflineUse();
     public void OnWebSiteChanged() => _impl.OnWebSiteChanged();
     public void OnLocaleChanged() => _impl.OnLocaleChanged();
@@ -110,5 +110,5 @@ public class UserManager : MonoBehaviour
         if (Application.isPlaying)
             _impl.Reset();
     }
-    public string GetUrl(UserManagerImpl.UrlType c) => _impl.GetUrl(c);
+    public string GetUrl(UserManagerImpl.UrlType type) => _impl.GetUrl(type);
 }
